@@ -113,7 +113,7 @@ namespace WDUpdateUI
         public bool CheckForUpdates(string updateType = "autoupdate")
         {
             Info = null;
-            string url = string.Format(URL, updateType, SoftwareID, Version, Environment.OSVersion.Version.ToString());
+            string url = string.Format(System.Configuration.ConfigurationManager.AppSettings["UpdateURL"] ?? URL, updateType, SoftwareID, Version, Environment.OSVersion.Version.ToString());
 
             HttpWebRequest requestRead = WebRequest.Create(url) as HttpWebRequest;
 
