@@ -105,7 +105,7 @@ namespace WDUpdateUI
         private static void OnCheckForUpdate(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
             bool bShowNoUpdateAvailable = (bool)e.Argument;
-            SoftwareUpdate.CheckForUpdate(bShowNoUpdateAvailable);
+            System.Windows.Application.Current.Dispatcher.Invoke(new Action(() => SoftwareUpdate.CheckForUpdate(bShowNoUpdateAvailable)));
         }
 
         public static void CheckForUpdate(bool bShowNoUpdateAvailable)
