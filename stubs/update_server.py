@@ -14,14 +14,12 @@ DOTTED = re.compile(r"^\d+(\.\d+)*$")
 README = "readme.html"
 
 
-def version_key(version, length):
-    numbers = [int(n) for n in version.split(".")]
-    return numbers + [0] * (length - len(numbers))
-
-
-def newer(version, than):
-    length = max(version.count("."), than.count(".")) + 1
-    return version_key(version, length) > version_key(than, length)
+def numbers(version):
+    """The version's numbers without trailing zeros, so that lists compare as versions do."""
+    parts = [int(n) for n in version.split(".")]
+    while parts and parts[-1] == 0:
+        parts.pop()
+    return parts
 
 
 class Handler(BaseHTTPRequestHandler):
@@ -46,11 +44,8 @@ class Handler(BaseHTTPRequestHandler):
             if not versions:
                 answer["status"] = "400"
             else:
-                newest = versions[0]
-                for version in versions[1:]:
-                    if newer(version, newest):
-                        newest = version
-                answer = self.offer(swid, newest) if newer(newest, ver) else {"status": "300"}
+                newest = max(versions, key=numbers)
+                answer = self.offer(swid, newest) if numbers(newest) > numbers(ver) else {"status": "300"}
         body = "<body>" + "".join("<{0}>{1}</{0}>".format(name, escape(answer.get(name, "")))
                                   for name in ("status", "version", "size", "url", "readme", "alert")) + "</body>"
         self.send_bytes(200, body.encode("utf-8"), "text/xml; charset=utf-8")
@@ -59,8 +54,6 @@ class Handler(BaseHTTPRequestHandler):
         folder = os.path.join(self.server.root, swid, version)
         files = sorted(f for f in os.listdir(folder) if os.path.isfile(os.path.join(folder, f)))
         packages = [f for f in files if f != README]
-        if not packages:
-            return {"status": "400"}
         base = "http://{0}/files/{1}/{2}/".format(self.headers.get("Host"), quote(swid), quote(version))
         return {"status": "200", "version": version,
                 "size": str(os.path.getsize(os.path.join(folder, packages[0]))),
@@ -68,9 +61,8 @@ class Handler(BaseHTTPRequestHandler):
                 "readme": base + README if README in files else ""}
 
     def send_package(self, relative):
-        root = os.path.realpath(self.server.root)
-        path = os.path.realpath(os.path.join(root, relative))
-        if not path.startswith(root + os.sep) or not os.path.isfile(path):
+        path = os.path.join(self.server.root, relative)
+        if not os.path.isfile(path):
             self.send_error(404)
             return
         with open(path, "rb") as package:
@@ -79,8 +71,6 @@ class Handler(BaseHTTPRequestHandler):
         start = re.match(r"^bytes=(\d+)-$", self.headers.get("Range", "").strip())
         if not start:
             self.send_bytes(200, data, kind)
-        elif int(start.group(1)) >= len(data):
-            self.send_error(416)
         else:
             offset = int(start.group(1))
             self.send_bytes(206, data[offset:], kind,

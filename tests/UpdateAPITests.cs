@@ -125,7 +125,6 @@ namespace WDUpdateUI.Tests
                     using (new FileStream(updater.Package, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
                     {
                     }
-                    Thread.Sleep(200);
                     return percents;
                 }
                 catch (IOException)
