@@ -77,7 +77,10 @@ namespace WDUpdateUI
                             try
                             {
                                 EnableMainWindow(false);
-                                UnzipUpdate(package);
+                                if (UnzipUpdate(package) != 0)
+                                {
+                                    DisplayErrorMessage("UNZIP_UPDATE_err");
+                                }
                             }
                             finally
                             {
@@ -183,12 +186,19 @@ namespace WDUpdateUI
 
         public static void DisplayInfoMessage(string message)
         {
-            MessageBox.Show(System.Windows.Application.Current.MainWindow, WDLocale.LocaleMgr.Instance.LookupString(message), System.Windows.Application.Current.MainWindow.Title, MessageBoxButton.OK, MessageBoxImage.Information);
+            if (System.Windows.Application.Current != null && System.Windows.Application.Current.MainWindow != null)
+            {
+                MessageBox.Show(System.Windows.Application.Current.MainWindow, WDLocale.LocaleMgr.Instance.LookupString(message), System.Windows.Application.Current.MainWindow.Title, MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            else
+            {
+                MessageBox.Show(WDLocale.LocaleMgr.Instance.LookupString(message));
+            }
         }
 
         public static void EnableMainWindow(bool enable)
         {
-            if (System.Windows.Application.Current.MainWindow != null && System.Windows.Application.Current.MainWindow.Content != null)
+            if (System.Windows.Application.Current != null && System.Windows.Application.Current.MainWindow != null && System.Windows.Application.Current.MainWindow.Content != null)
             {
                 if (enable)
                 {

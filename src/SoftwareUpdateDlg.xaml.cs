@@ -84,15 +84,19 @@ namespace WDUpdateUI
         protected override void OnSourceInitialized(EventArgs e)
         {
             base.OnSourceInitialized(e);
+            Window mainWindow = System.Windows.Application.Current != null ? System.Windows.Application.Current.MainWindow : null;
             if (Owner == null)
             {
-                Top = System.Windows.Application.Current.MainWindow.Top + 48.0;
+                if (mainWindow != null)
+                {
+                    Top = mainWindow.Top + 48.0;
+                }
             }
             else
             {
                 Top = Owner.Top + 48.0;
             }
-            this.PART_Info.Text = string.Format(WDLocale.LocaleMgr.Instance.LookupString("AVAILABLE_FOR_UPDATE_inf"), System.Windows.Application.Current.MainWindow.Title, Version);
+            this.PART_Info.Text = string.Format(WDLocale.LocaleMgr.Instance.LookupString("AVAILABLE_FOR_UPDATE_inf"), mainWindow != null ? mainWindow.Title : string.Empty, Version);
 
             try
             {
@@ -112,7 +116,16 @@ namespace WDUpdateUI
         {
             System.ComponentModel.BackgroundWorker worker = new System.ComponentModel.BackgroundWorker();
             worker.DoWork += OnCheckForUpdate;
+            worker.RunWorkerCompleted += OnCheckForUpdateCompleted;
             worker.RunWorkerAsync(bShowNoUpdateAvailable);
+        }
+
+        private static void OnCheckForUpdateCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
+        {
+            if (e.Error != null)
+            {
+                SoftwareUpdate.DisplayErrorMessage(e.Error.Message);
+            }
         }
 
         private void OnUpdateSoftware(object sender, RoutedEventArgs e)

@@ -66,8 +66,17 @@ namespace WDUpdateUI
 
         private void OnDownloadException(Exception ex)
         {
-            MessageBox.Show(System.Windows.Application.Current.MainWindow, ex.Message, System.Windows.Application.Current.MainWindow.Title, MessageBoxButton.OK, MessageBoxImage.Error);
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.BeginInvoke(DispatcherPriority.Normal, new UpdateAPI.DownloadExceptionHandler(OnDownloadException), ex);
+                return;
+            }
+            SoftwareUpdate.DisplayErrorMessage(ex.Message);
             OnCancel(this, null);
+            if (IsVisible)
+            {
+                DialogResult = false;
+            }
         }
 
         public string UpdatePackage = string.Empty;

@@ -211,7 +211,7 @@ namespace WDUpdateUI
                 bool bCancel = false;
                 using (Stream respStream = resp.GetResponseStream())
                 {
-                    using (Stream fileStream = new FileStream(x.Package, FileMode.Append, FileAccess.Write, FileShare.None))
+                    using (Stream fileStream = new FileStream(x.Package, existLen > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None))
                     {
                         while ((bytesRead = respStream.Read(buffer, 0, buffer.Length)) > 0)
                         {
@@ -244,7 +244,17 @@ namespace WDUpdateUI
             {
                 System.Threading.Tasks.Task.Factory.StartNew(() =>
                 {
-                    actionDownloadUpdate(this);
+                    try
+                    {
+                        actionDownloadUpdate(this);
+                    }
+                    catch (Exception ex)
+                    {
+                        if (OnDownloadException != null)
+                        {
+                            OnDownloadException(ex);
+                        }
+                    }
                 }, System.Threading.Tasks.TaskCreationOptions.PreferFairness);
             }
             catch (Exception ex)

@@ -35,10 +35,18 @@ namespace WDUpdateUI
       if (zipFileItems.Count > 0)
       {
         // These flags suppress progress, overwrite prompts, folder-creation prompts and error
-        // dialogs, so a failed copy shows nothing and only verify can detect it.
+        // dialogs, so a failed copy shows nothing and only the wait below and verify can detect it.
         var options = (ushort)(FILEOP_FLAGS.FOF_SILENT | FILEOP_FLAGS.FOF_NOCONFIRMATION | FILEOP_FLAGS.FOF_NOCONFIRMMKDIR | FILEOP_FLAGS.FOF_NOERRORUI);
 
         destinationNameSpace.CopyHere(zipFileItems, options);
+
+        // The shell extracts on a thread of its own and CopyHere returns at once: wait, for at most
+        // five minutes, until every top-level item of the archive stands in the destination.
+        for (int wait = 0; Directory.GetFileSystemEntries(destinationFolder).Length < zipFileItems.Count; wait++)
+        {
+          if (wait == 3000) return false;
+          System.Threading.Thread.Sleep(100);
+        }
 
         if (verify)
         {

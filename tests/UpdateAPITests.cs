@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Xunit;
@@ -159,6 +160,25 @@ namespace WDUpdateUI.Tests
             Assert.Equal(100u, Download(updater, false).Last());
             byte[] expected = part.Concat(server.Package.Skip(part.Length)).ToArray();
             Assert.Equal(expected, File.ReadAllBytes(updater.Package));
+        }
+
+        [Fact]
+        public void DownloadUpdateReportsAFailedDownload()
+        {
+            UpdateAPI updater = NewUpdater(UpdateServer.SoftwareID, "1.2.0");
+            Assert.True(updater.CheckForUpdates());
+            updater.Info.url += ".missing";
+
+            Exception error = null;
+            ManualResetEventSlim reported = new ManualResetEventSlim();
+            updater.OnDownloadException += ex =>
+            {
+                error = ex;
+                reported.Set();
+            };
+            updater.DownloadUpdate();
+            Assert.True(reported.Wait(TimeSpan.FromSeconds(20)), "the failed download was not reported");
+            Assert.IsType<WebException>(error);
         }
 
         [Fact]
