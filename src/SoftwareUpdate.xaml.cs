@@ -135,8 +135,8 @@ namespace WDUpdateUI
         {
             foreach (var file in Directory.EnumerateFiles(updatePath, "*.msi"))
             {
-                string params_oi = string.Format("/i \"{0}\"", file);
-				System.Diagnostics.Process.Start("msiexec", params_oi);
+                string arguments = string.Format("/i \"{0}\"", file);
+				System.Diagnostics.Process.Start("msiexec", arguments);
                 return;
             }
             foreach (var file in Directory.EnumerateFiles(updatePath, "*.exe"))
@@ -258,8 +258,8 @@ namespace WDUpdateUI
             Version _toCheck = GetInstalledVersion(upgradeCode);
             if (null == _toCheck)
             {
-                System.Diagnostics.FileVersionInfo asmino = System.Diagnostics.FileVersionInfo.GetVersionInfo(assembly.Location);
-                _toCheck = new Version(asmino.FileVersion.ToString());
+                System.Diagnostics.FileVersionInfo versionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(assembly.Location);
+                _toCheck = new Version(versionInfo.FileVersion.ToString());
                 if (null != _toCheck)
                 {
                     productVersion = VersionAsMsiString(_toCheck);

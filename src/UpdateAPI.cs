@@ -47,37 +47,37 @@ namespace WDUpdateUI
         public string Package { get; private set; }
         public CancellationTokenSource NotifyUpdateAvailable { get; private set; }
 
-        private Action<UpdateAPI, Action<UpdateAPI>, CancellationToken> actionCheckForUpdate = (x, y, z) =>
+        private Action<UpdateAPI, Action<UpdateAPI>, CancellationToken> actionCheckForUpdate = (updater, notifyUpdateAvailable, cancellationToken) =>
         {
             try
             {
-                int lastHour = -1;
-                while (!z.WaitHandle.WaitOne(0))
+                int lastDay = -1;
+                while (!cancellationToken.WaitHandle.WaitOne(0))
                 {
                     DateTime time = DateTime.Now;
                     int sleepSecs = 60 - (time.Second % 60);
 
                     TimeSpan sleepTime = new TimeSpan(0, 1, sleepSecs);
-                    if (!z.WaitHandle.WaitOne(sleepTime))
+                    if (!cancellationToken.WaitHandle.WaitOne(sleepTime))
                     {
                         var now = DateTime.Now;
                         if (now.Hour == 12)
                         {
-                            if (DateTime.Now.DayOfYear != lastHour)
+                            if (DateTime.Now.DayOfYear != lastDay)
                             {
-                                if (!string.IsNullOrEmpty(x.SoftwareID) && !string.IsNullOrEmpty(x.Version))
+                                if (!string.IsNullOrEmpty(updater.SoftwareID) && !string.IsNullOrEmpty(updater.Version))
                                 {
-                                    lastHour = System.DateTime.Now.DayOfYear;
+                                    lastDay = System.DateTime.Now.DayOfYear;
                                     try
                                     {
-                                        if (!x.CheckForUpdates())
+                                        if (!updater.CheckForUpdates())
                                         {
-                                            x.Info = null;
+                                            updater.Info = null;
                                         }
 
                                         System.Threading.Tasks.Task.Factory.StartNew(() =>
                                         {
-                                            y(x);
+                                            notifyUpdateAvailable(updater);
                                         });
                                     }
                                     catch
@@ -152,11 +152,11 @@ namespace WDUpdateUI
             }
         }
 
-        private Action<UpdateAPI> actionDownloadUpdate = (x) =>
+        private Action<UpdateAPI> actionDownloadUpdate = (updater) =>
         {
-            if (!Directory.Exists(x.UpdateLocation))
+            if (!Directory.Exists(updater.UpdateLocation))
             {
-                Directory.CreateDirectory(x.UpdateLocation);
+                Directory.CreateDirectory(updater.UpdateLocation);
             }
 
             long existLen = 0;
@@ -164,13 +164,13 @@ namespace WDUpdateUI
             int bytesRead = 0;
             byte[] buffer = new byte[1024 * 1024 * 4];
 
-            if (File.Exists(x.Package))
+            if (File.Exists(updater.Package))
             {
-                System.IO.FileInfo fInfo = new System.IO.FileInfo(x.Package);
+                System.IO.FileInfo fInfo = new System.IO.FileInfo(updater.Package);
                 existLen = fInfo.Length;
             }
 
-            HttpWebRequest requestRead = WebRequest.Create(x.Info.url) as HttpWebRequest;
+            HttpWebRequest requestRead = WebRequest.Create(updater.Info.url) as HttpWebRequest;
             requestRead.Method = "GET";
             requestRead.AddRange(0);
             requestRead.Credentials = System.Net.CredentialCache.DefaultCredentials;
@@ -181,27 +181,27 @@ namespace WDUpdateUI
                 resp = requestRead.GetResponse();
                 requestedLength = resp.ContentLength;
 
-                if (File.Exists(x.Package))
+                if (File.Exists(updater.Package))
                 {
-                    if (requestedLength != Convert.ToInt64(x.Info.size) || existLen >= requestedLength)
+                    if (requestedLength != Convert.ToInt64(updater.Info.size) || existLen >= requestedLength)
                     {
                         existLen = 0;
                         try
                         {
-                            File.Delete(x.Package);
+                            File.Delete(updater.Package);
                         }
                         catch
                         {
                         }
                     }
                 }
-                if (File.Exists(x.Package))
+                if (File.Exists(updater.Package))
                 {
                     if (existLen < requestedLength)
                     {
                         resp.Close(); resp = null;
                         requestRead.Abort();
-                        requestRead = WebRequest.Create(x.Info.url) as HttpWebRequest;
+                        requestRead = WebRequest.Create(updater.Info.url) as HttpWebRequest;
                         requestRead.Method = "GET";
                         requestRead.AddRange(existLen);
                         requestRead.Credentials = System.Net.CredentialCache.DefaultCredentials;
@@ -211,15 +211,15 @@ namespace WDUpdateUI
                 bool bCancel = false;
                 using (Stream respStream = resp.GetResponseStream())
                 {
-                    using (Stream fileStream = new FileStream(x.Package, existLen > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None))
+                    using (Stream fileStream = new FileStream(updater.Package, existLen > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None))
                     {
                         while ((bytesRead = respStream.Read(buffer, 0, buffer.Length)) > 0)
                         {
                             fileStream.Write(buffer, 0, bytesRead);
 
-                            if (x.OnProgressEvent != null)
+                            if (updater.OnProgressEvent != null)
                             {
-                                x.OnProgressEvent(x.SoftwareID, x.Info.version, Convert.ToUInt64(x.Info.size), (uint)((float)fileStream.Length / (float)requestedLength * 100), out bCancel);
+                                updater.OnProgressEvent(updater.SoftwareID, updater.Info.version, Convert.ToUInt64(updater.Info.size), (uint)((float)fileStream.Length / (float)requestedLength * 100), out bCancel);
                             }
                             if (bCancel)
                             {
